@@ -7,6 +7,7 @@ namespace dalteVo
     {
         protected void Application_Start()
         {
+            SwaggerConfig.Register();
             GlobalConfiguration.Configure(WebApiConfig.Register);
         }
     }

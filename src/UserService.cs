@@ -470,7 +470,7 @@ namespace dalteVo
             }
             else
             {
-                writeurl = "https://stg-api.beanfun.com/v2/campaign/receive";
+                writeurl = System.Configuration.ConfigurationManager.AppSettings["PlatformStgApi"] + "/v2/campaign/receive";
             }
 
             string bf_key = dbm.dbDataSet.Tables["MissionList"].Rows[0]["token"].ToString();

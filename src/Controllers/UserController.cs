@@ -5,7 +5,7 @@ using System.Web.SessionState;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
-using System.IdentityModel.Tokens;
+using Microsoft.IdentityModel.Tokens;
 
 namespace dalteVo.Controllers
 {
@@ -50,7 +50,7 @@ namespace dalteVo.Controllers
             }
             else
             {
-                _url = "https://stg-api.beanfun.com/v1/openid/token/verification?token={0}";
+                _url = System.Configuration.ConfigurationManager.AppSettings["PlatformStgApi"] + "/v1/openid/token/verification?token={0}";
             }
 
             _url = string.Format(_url, CommFunc.getObjData(data, "access_token"));
@@ -97,7 +97,7 @@ namespace dalteVo.Controllers
             }
             else
             {
-                _tokenUrl = "https://stg-api.beanfun.com/oauth2/v1/token";
+                _tokenUrl = System.Configuration.ConfigurationManager.AppSettings["PlatformStgApi"] + "/oauth2/v1/token";
                 _redirectUrl = "https://stg-app.example";
                 _clientToken = "YOUR_STG_CLIENT_TOKEN";
             }

@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")"
 ROOT=$PWD RUN=$PWD/.run
-missing=$(for p in mono-fastcgi-server4 nginx-light mariadb-server mariadb-client; do dpkg -s $p >/dev/null 2>&1 || echo $p; done)
+missing=$(for p in mono-fastcgi-server4 nginx-light mariadb-server mariadb-client curl; do dpkg -s $p >/dev/null 2>&1 || echo $p; done)
 if [ -n "$missing" ]; then apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing; fi
 dotnet build src/dalteVo.csproj -nologo -v q
 dotnet build stubs/platform/platform.csproj -nologo -v q -o "$RUN/platform"

@@ -70,7 +70,7 @@ CREATE VIEW vw_UserTransLog AS
   SELECT t.*, m.title FROM TransLog t LEFT JOIN MissionList m ON m.ad_id = t.ad_id;
 
 CREATE VIEW vm_TrackingLog AS
-  SELECT opddate, ad_id, COUNT(*) AS plays, SUM(beans1) AS beans1, SUM(beans2) AS beans2
+  SELECT opddate, ad_id, COUNT(*) AS plays, CAST(SUM(beans1) AS SIGNED) AS beans1, CAST(SUM(beans2) AS SIGNED) AS beans2
   FROM GamePointList GROUP BY opddate, ad_id ORDER BY opddate DESC, ad_id;
 
 DELIMITER //

@@ -48,8 +48,8 @@ namespace msDBAPI
         static MySqlCommand Command(MySqlConnection conn, string sql, SqlParameter[] parameters)
         {
             var cmd = new MySqlCommand(ToMariaDB(sql), conn);
-            foreach (var p in parameters ?? new SqlParameter[0])
-                cmd.Parameters.AddWithValue(p.ParameterName.StartsWith("@") ? p.ParameterName : "@" + p.ParameterName, p.Value);
+            foreach (var p in parameters)
+                cmd.Parameters.AddWithValue(p.ParameterName, p.Value); // MySqlConnector binds "datalist" to @datalist too
             return cmd;
         }
 

@@ -103,8 +103,8 @@ namespace dalteVo
         {
             string userID = CommFunc.getObjData(data, "UserID");
             string userPW = CommFunc.getObjData(data, "UserPW");
-            if ((userID == "braronia" && userPW == "<PASSWORD_1>") ||
-                (userID == "brivolio" && userPW == "<PASSWORD_2>"))
+            string adminPW = System.Configuration.ConfigurationManager.AppSettings["AdminPW:" + userID];
+            if (adminPW != null && userPW == adminPW)
             {
                 retMsg["code"] = "0000";
                 retMsg["msg"] = "成功";

@@ -404,7 +404,7 @@ namespace dalteVo
             string writebean = CommFunc.getObjData(data, "bean"); //1金豆 2銀豆
             int ad_id = CommFunc.parseInt(CommFunc.getObjData(data, "ad_id"));
 
-            if (ad_id < 901 || ad_id > 913)
+            if (ad_id < 901 || ad_id > 913 || (writebean != "1" && writebean != "2"))
             {
                 retMsg["code"] = "E004";
                 retMsg["msg"] = "無兌換獎項";

@@ -122,6 +122,7 @@ public class UserTests
         Sql("REPLACE INTO MissionList (ad_id, title, beans1, beans2, campaignID, token) VALUES (905, 'Prize', -20, -40, 'C905', 'k905'), (906, 'Unset', -1, -1, 'C906', NULL)");
         string rich = NewUser(25, 30), poor = NewUser(25, 30);
         Assert.Equal("E004", Post("User/CampaignReceive", As(rich, ("ad_id", "900"), ("bean", "1"))).Code());
+        Assert.Equal("E004", Post("User/CampaignReceive", As(rich, ("ad_id", "905"), ("bean", "3"))).Code());
         Assert.Equal("E003", Post("User/CampaignReceive", As(rich, ("ad_id", "906"), ("bean", "1"))).Code());
         Assert.Equal("E002", Post("User/CampaignReceive", As(poor, ("ad_id", "905"), ("bean", "2"))).Code());
         Assert.Equal("0000", Post("User/CampaignReceive", As(rich, ("ad_id", "905"), ("bean", "1"))).Code());

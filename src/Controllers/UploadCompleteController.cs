@@ -17,7 +17,7 @@ namespace dalteVo.Controllers
 
             JObject retData = new JObject();
 
-            List<Models.UploadData> details = data.ToObject<List<Models.UploadData>>();
+            List<Models.UploadData> details = data?.ToObject<List<Models.UploadData>>();
             if (details != null)
             {
                 //檢查資料上限1000

@@ -19,7 +19,7 @@ namespace dalteVo
 {
     public class CommFunc 
     {
-        public static string key_jk2u = "<HMAC_KEY>";
+        public static string hmacKey = "<HMAC_KEY>";
 
         public static int parseInt( string num)
         {
@@ -151,7 +151,7 @@ namespace dalteVo
             string open_id = CommFunc.getObjData(queryString, "open_id");
             string open_Key = CommFunc.getObjData(queryString, "open_Key");
            
-            if (CommFunc.HMACSHA256(open_id, CommFunc.key_jk2u) != open_Key )
+            if (CommFunc.HMACSHA256(open_id, CommFunc.hmacKey) != open_Key )
             {
                 JObject retMsg = new JObject();
                 retMsg["code"] = "9999";

@@ -304,7 +304,7 @@ namespace dalteVo
 
                 retMsg["code"] = "0000";
                 retMsg["msg"] = "成功";
-                retMsg["gametimeSHA"] = CommFunc.HMACSHA256(CreateDate.ToString("yyyy-MM-dd HH:mm:ss"), CommFunc.key_jk2u);
+                retMsg["gametimeSHA"] = CommFunc.HMACSHA256(CreateDate.ToString("yyyy-MM-dd HH:mm:ss"), CommFunc.hmacKey);
                 retMsg["gametime"] = CreateDate.ToString("yyyy-MM-dd HH:mm:ss");
 
             }
@@ -336,7 +336,7 @@ namespace dalteVo
                 string beans1 = CommFunc.getObjData(data, "beans1");
                 string beans2 = CommFunc.getObjData(data, "beans2");
 
-                if (CommFunc.HMACSHA256(startTime, CommFunc.key_jk2u) != gametimeSHA)
+                if (CommFunc.HMACSHA256(startTime, CommFunc.hmacKey) != gametimeSHA)
                 {
                     retMsg["code"] = "E999";
                     retMsg["msg"] = "交易錯誤";

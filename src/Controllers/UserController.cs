@@ -63,7 +63,7 @@ namespace dalteVo.Controllers
                 JObject rtn = new JObject();
                 rtn["open_id"] = CommFunc.getObjData(_result, "open_id");
                 rtn["username"] = CommFunc.getObjData(data, "username");
-                rtn["open_Key"] = CommFunc.HMACSHA256(rtn["open_id"].ToString(), CommFunc.key_jk2u);
+                rtn["open_Key"] = CommFunc.HMACSHA256(rtn["open_id"].ToString(), CommFunc.hmacKey);
 
                 UserService service = new UserService();
                 service.UserLogin(rtn);
@@ -123,7 +123,7 @@ namespace dalteVo.Controllers
                 JObject rtn = new JObject();
                 rtn["open_id"] = CommFunc.getObjData(user_info, "id");
                 rtn["username"] = CommFunc.getObjData(user_info, "nickname");
-                rtn["open_Key"] = CommFunc.HMACSHA256(rtn["open_id"].ToString(), CommFunc.key_jk2u);
+                rtn["open_Key"] = CommFunc.HMACSHA256(rtn["open_id"].ToString(), CommFunc.hmacKey);
 
                 UserService service = new UserService();
                 service.UserLogin(rtn);

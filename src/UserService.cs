@@ -439,23 +439,19 @@ namespace dalteVo
                 return retMsg;
             }
 
-            int cnt1 = 0;
-            int cnt2 = 0;
-            int cnt3 = 0;
-            int cnt4 = 0;
-            cnt1 = CommFunc.parseInt(dbm.dbDataSet.Tables["UserData"].Rows[0]["beans1"].ToString());
-            cnt2 = CommFunc.parseInt(dbm.dbDataSet.Tables["UserData"].Rows[0]["beans2"].ToString());
-            cnt3 = CommFunc.parseInt(dbm.dbDataSet.Tables["MissionList"].Rows[0]["beans1"].ToString());
-            cnt4 = CommFunc.parseInt(dbm.dbDataSet.Tables["MissionList"].Rows[0]["beans2"].ToString());
+            int userBeans1 = CommFunc.parseInt(dbm.dbDataSet.Tables["UserData"].Rows[0]["beans1"].ToString());
+            int userBeans2 = CommFunc.parseInt(dbm.dbDataSet.Tables["UserData"].Rows[0]["beans2"].ToString());
+            int missionBeans1 = CommFunc.parseInt(dbm.dbDataSet.Tables["MissionList"].Rows[0]["beans1"].ToString());
+            int missionBeans2 = CommFunc.parseInt(dbm.dbDataSet.Tables["MissionList"].Rows[0]["beans2"].ToString());
 
-            if (writebean == "1" && cnt1 + cnt3 < 0)
+            if (writebean == "1" && userBeans1 + missionBeans1 < 0)
             {
                 retMsg["code"] = "E002";
                 retMsg["msg"] = "✽‿您的金豆不足！\n趕快手刀完成任務集豆去~";
                 return retMsg;
             }
 
-            if (writebean == "2" && cnt2 + cnt4 < 0)
+            if (writebean == "2" && userBeans2 + missionBeans2 < 0)
             {
                 retMsg["code"] = "E002";
                 retMsg["msg"] = "✽‿您的銀豆不足！\n趕快手刀完成任務集豆去~";
@@ -488,9 +484,9 @@ namespace dalteVo
             }
             reqData = CommFunc.HMACSHA256(JsonConvert.SerializeObject(sendbody), bf_key);
 
-            JObject getJeyRes = CommFunc.Connect2WebService(writeurl, "Post", reqData, JsonConvert.SerializeObject(sendbody));
-            string status = CommFunc.getObjData(getJeyRes, "code");
-            string retBody = CommFunc.getObjData(getJeyRes, "data");
+            JObject receiveRes = CommFunc.Connect2WebService(writeurl, "Post", reqData, JsonConvert.SerializeObject(sendbody));
+            string status = CommFunc.getObjData(receiveRes, "code");
+            string retBody = CommFunc.getObjData(receiveRes, "data");
 
             if (status == "0000")
             {

@@ -70,7 +70,6 @@ namespace dalteVo
                     retMsg["pages"] = totals % 50 == 0 ? totals / 50 : totals / 50 + 1;
                 } else
                 {                    
-                    DataTable dtTrackingLog = new DataTable();
                     sqlCmd = String.Format( "Select * from(Select ROW_NUMBER() OVER (ORDER BY InDBDT ASC) as rowid, * from [vw_UserTransLog] {0}) a\r\n" +
                                         "                                    where rowid between @rowstart and @rowend\r\n" +
                                         "                                    ORDER BY rowid desc", whereExpr);
@@ -84,10 +83,10 @@ namespace dalteVo
                         new SqlParameter("@rowend", rowend)
                     );
                     #endregion
-                    dtTrackingLog = dbm.dbDataSet.Tables["TransLog"];
+                    DataTable dtTransLog = dbm.dbDataSet.Tables["TransLog"];
                     retMsg["code"] = "0000";
                     retMsg["msg"] = "成功";
-                    retMsg["datas"] = JsonConvert.SerializeObject(dtTrackingLog);
+                    retMsg["datas"] = JsonConvert.SerializeObject(dtTransLog);
                 }
             }
             catch (Exception ex)
@@ -129,9 +128,8 @@ namespace dalteVo
             try
             {
                 string sqlCmd = "Select * from vm_TrackingLog";
-                DataTable dtTrackingLog = new DataTable();
                 dbm.ExecuteQuery("TrackingLog", sqlCmd);
-                dtTrackingLog = dbm.dbDataSet.Tables["TrackingLog"];
+                DataTable dtTrackingLog = dbm.dbDataSet.Tables["TrackingLog"];
                 retMsg["code"] = "0000";
                 retMsg["msg"] = "成功";
                 retMsg["datas"] = JsonConvert.SerializeObject(dtTrackingLog);
@@ -151,9 +149,8 @@ namespace dalteVo
             try
             {
                 string sqlCmd = "Select ROW_NUMBER() OVER (ORDER BY [UnitName], [invitecode] ASC) as rowid, * from InviteCodeList";
-                DataTable dtInviteCodeList = new DataTable();
                 dbm.ExecuteQuery("InviteCodeList", sqlCmd);
-                dtInviteCodeList = dbm.dbDataSet.Tables["InviteCodeList"];
+                DataTable dtInviteCodeList = dbm.dbDataSet.Tables["InviteCodeList"];
                 retMsg["code"] = "0000";
                 retMsg["msg"] = "成功";
                 retMsg["datas"] = JsonConvert.SerializeObject(dtInviteCodeList);

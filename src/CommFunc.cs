@@ -146,8 +146,7 @@ namespace dalteVo
                 reader.BaseStream.Position = 0;
                 postData = reader.ReadToEnd();
             }
-            JObject queryString = new JObject();
-            queryString = JsonConvert.DeserializeObject<JObject>(postData);
+            JObject queryString = JsonConvert.DeserializeObject<JObject>(postData);
             string open_id = CommFunc.getObjData(queryString, "open_id");
             string open_Key = CommFunc.getObjData(queryString, "open_Key");
            

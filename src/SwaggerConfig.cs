@@ -7,7 +7,6 @@ namespace dalteVo
     {
         public static void Register()
         {
-            var thisAssembly = typeof(SwaggerConfig).Assembly;
             GlobalConfiguration.Configuration.EnableSwagger(c =>
                 {
                     c.SingleApiVersion("v1", "dalteVo");

@@ -222,7 +222,7 @@ namespace dalteVo
 
             try
             {
-                int iRet = dbm.ExecuteQuery("retTable", sql, new SqlParameter[]
+                dbm.ExecuteQuery("retTable", sql, new SqlParameter[]
                 {
                     new SqlParameter("@open_id_in", open_id),
                     new SqlParameter("@invitecode_in", invitecode),
@@ -559,7 +559,7 @@ namespace dalteVo
 
             try
             {
-                int iRet = dbm.ExecuteQuery("retTable", sql, new SqlParameter[]
+                dbm.ExecuteQuery("retTable", sql, new SqlParameter[]
                 {
                     new SqlParameter("@open_id_in", open_id),
                     new SqlParameter("@campaignID_in", campaignID),
